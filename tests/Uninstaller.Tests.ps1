@@ -154,9 +154,9 @@ Test 'after an uninstall the documents folders are listed and opened' {
     param($a)
     $r = Invoke-App @('--elevated-child', '-Yes', '-SearchPath', $a.Search) "y`n"
     Assert-Output $r 'Your documents were not deleted. They are in these folders:'
-    # Explorer is not waited for, so the two folders' listings may interleave.
-    foreach ($pattern in @(('explorer.exe: ' + [regex]::Escape($a.DriveDocuments) + '\r?\n'), '(?m)^notes.txt$',
-                           ('explorer.exe: ' + [regex]::Escape($a.FusionDocuments) + '\r?\n'), '(?m)^upload.bin$')) {
+    # Explorer is not waited for, so its listings may interleave with the launcher's output.
+    foreach ($pattern in @(('explorer.exe: ' + [regex]::Escape($a.DriveDocuments) + '\r?\n'), 'notes\.txt',
+                           ('explorer.exe: ' + [regex]::Escape($a.FusionDocuments) + '\r?\n'), 'upload\.bin')) {
         Assert-Output $r $pattern
     }
     Assert-Gone $a @('Drive', 'Fusion', 'Accelerator')
