@@ -104,27 +104,27 @@ internal static class Program
 
         while (true)
         {
-            string[] script;
+            string[] scriptArgs;
             bool elevate = true;
 
             // Pending arguments come from the elevated child, which already has the rights it
             // asked for, so it must not prompt again.
-            if (pending != null)      { script = pending; pending = null; elevate = false; }
-            else if (offered != null) { script = offered; offered = null; }
+            if (pending != null)      { scriptArgs = pending; pending = null; elevate = false; }
+            else if (offered != null) { scriptArgs = offered; offered = null; }
             else
             {
-                script = Menu(banner);
+                scriptArgs = Menu(banner);
                 banner = false;
-                if (script == null) break;          /* Quit, or the input ran out */
+                if (scriptArgs == null) break;          /* Quit, or the input ran out */
             }
 
             /* Preview reads everything and changes nothing, so the elevation prompt stops
              * appearing when somebody is just looking. */
-            if (elevate && !IsPreview(script) && !IsElevated() && IsAdministratorsMember())
+            if (elevate && !IsPreview(scriptArgs) && !IsElevated() && IsAdministratorsMember())
             {
                 // The elevated copy takes over from here; this copy ends with the code of its last
                 // run, not the child's.
-                if (Relaunch(script)) return code;
+                if (Relaunch(scriptArgs)) return code;
                 Console.WriteLine();
                 PaintLine("  You did not give administrator permission.", ConsoleColor.Yellow);
                 if (!YesNo("  Continue anyway? The uninstaller can still remove the apps installed for your Windows account."))
@@ -134,7 +134,7 @@ internal static class Program
             RunResult res;
             // The fresh result object means a failed launch leaves Reported false, so FollowUp
             // stays silent.
-            code = Run(new List<string>(script), out res);
+            code = Run(new List<string>(scriptArgs), out res);
 
             if (code != 0 && !IsElevated())
             {
@@ -145,7 +145,7 @@ internal static class Program
 
             // A non-null return is run on the next pass, still going through the elevation check
             // above.
-            offered = FollowUp(script, res);
+            offered = FollowUp(scriptArgs, res);
         }
 
         return code;
@@ -545,10 +545,10 @@ internal static class Program
 
             // The resource name must match the embedded file's logical name exactly, or this
             // returns null.
-            using (Stream res = Assembly.GetExecutingAssembly().GetManifestResourceStream(ResourceName))
+            using (Stream resource = Assembly.GetExecutingAssembly().GetManifestResourceStream(ResourceName))
             {
-                if (res == null) throw new InvalidOperationException("The embedded uninstall script is missing from this executable.");
-                using (FileStream file = File.Create(script)) res.CopyTo(file);
+                if (resource == null) throw new InvalidOperationException("The embedded uninstall script is missing from this executable.");
+                using (FileStream file = File.Create(script)) resource.CopyTo(file);
             }
 
             // The byte order mark makes Windows PowerShell read the runner as UTF-8, so paths with
