@@ -364,7 +364,7 @@ internal static class Program
             double t = pos - seg;
 
             /* Brightness: 0.9 at the highlight, fading over a few characters. */
-            double d = (double)i - band;
+            double d = i - band;
             // At d = 0 the glow is 0.9, and at d = 2 it is 0.9 * e^-0.5, about 0.55. With band =
             // -100 it is effectively 0, so no highlight shows.
             double glow = 0.9 * Math.Exp(-(d * d) / 8.0);
@@ -517,8 +517,7 @@ internal static class Program
      */
     private static int Run(List<string> scriptArgs)
     {
-        RunResult ignored;
-        return Run(scriptArgs, out ignored);
+        return Run(scriptArgs, out _);
     }
 
     private static int Run(List<string> scriptArgs, out RunResult result)
@@ -556,8 +555,7 @@ internal static class Program
             File.WriteAllText(runner, Runner(script, log, scriptArgs), new UTF8Encoding(true));
 
             /* PowerShell is started directly with -File, never through cmd.exe. */
-            string powershell = PowerShellExe();
-            ProcessStartInfo psi = new ProcessStartInfo(powershell);
+            ProcessStartInfo psi = new ProcessStartInfo(PowerShellExe());
             psi.Arguments = "-NoProfile -ExecutionPolicy Bypass -File \"" + runner + "\"";
             psi.UseShellExecute = false;
             // The child inherits these variables; they are how the script finds the result file
