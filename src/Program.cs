@@ -396,7 +396,7 @@ internal static class Program
 
         if (!vt)
         {
-            PaintLine("  Rennono Apps Uninstaller", ConsoleColor.Cyan);
+            PaintLine("  " + Title, ConsoleColor.Cyan);
             PaintLine("  " + rule, ConsoleColor.DarkCyan);
             return;
         }
@@ -418,13 +418,13 @@ internal static class Program
             {
                 // ESC[2A moves the cursor up two lines, back onto the title and rule, so each
                 // frame overwrites the last one.
-                Console.Write("\x1b[2A" + "\r  " + Gradient(Title, true, band) + "\n" +
+                Console.Write(Esc + "2A\r  " + Gradient(Title, true, band) + "\n" +
                               "\r  " + Gradient(rule, false, band) + "\n");
                 Thread.Sleep(16);
             }
             // The final frame uses the band far away, leaving the same still title that was drawn
             // first.
-            Console.Write("\x1b[2A" + "\r  " + Gradient(Title, true, -100) + "\n" +
+            Console.Write(Esc + "2A\r  " + Gradient(Title, true, -100) + "\n" +
                           "\r  " + Gradient(rule, false, -100) + "\n");
         }
         finally
