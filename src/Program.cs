@@ -412,8 +412,8 @@ internal static class Program
         try
         {
             // The band starts 4 characters before the title and ends 4 after it, so the highlight
-            // enters and leaves off-screen. For the 25-character title this is about 56 frames of
-            // 16 ms, a little under a second.
+            // enters and leaves off-screen. For the 24-character title this is 54 frames of 16 ms,
+            // a little under a second.
             for (double band = -4; band <= Title.Length + 4; band += 0.6)
             {
                 // ESC[2A moves the cursor up two lines, back onto the title and rule, so each
@@ -452,7 +452,7 @@ internal static class Program
 
     private static void AppLine(string name, string what, ConsoleColor c)
     {
-        // Padding to 27 lines up the descriptions; 27 is the length of the longest app name.
+        // Padding to 27 lines up the descriptions, one space past the longest app name (26).
         Paint("    " + bullet + " " + name.PadRight(27), c);
         PaintLine(what, ConsoleColor.DarkGray);
     }
