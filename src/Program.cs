@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Security.Claims;
 using System.Security.Principal;
 using System.Text;
 using System.Threading;
@@ -730,8 +731,8 @@ internal static class Program
         catch { return false; }
     }
 
-    /* True when the account's token lists the Administrators group - the case where
-     * asking for elevation can actually work. */
+    /* True when the account's token lists the Administrators group, enabled or deny-only - the
+     * case where asking for elevation can actually work. */
     private static bool IsAdministratorsMember()
     {
         try
@@ -745,6 +746,12 @@ internal static class Program
                     // SIDs are compared by their string values.
                     if (g.Value == admins.Value) return true;
                 }
+            }
+            // Groups leaves out deny-only SIDs, and that is how UAC lists Administrators for a
+            // non-elevated administrator; the claims still hold it.
+            foreach (Claim c in id.Claims)
+            {
+                if (c.Type == ClaimTypes.DenyOnlySid && c.Value == admins.Value) return true;
             }
         }
         catch { }
