@@ -661,10 +661,14 @@ internal static class Program
         // The call operator with a single-quoted path runs the script even when the temp path
         // contains spaces.
         sb.AppendLine("& '" + Lit(script) + "' " + string.Join(" ", quoted.ToArray()));
+        sb.AppendLine("$ok = $?");
         sb.AppendLine("$code = $LASTEXITCODE");
         // LASTEXITCODE can be null when the script never set one, so this maps that case to 0 for
         // success.
         sb.AppendLine("if ($null -eq $code) { $code = 0 }");
+        // A script that stops before its own exit, such as one refused an argument, leaves the
+        // code at 0 but $? false; that is a failure, not a success.
+        sb.AppendLine("if (-not $ok -and $code -eq 0) { $code = 1 }");
         sb.AppendLine("try { Stop-Transcript | Out-Null } catch { }");
         sb.AppendLine("Write-Host ''");
         sb.AppendLine("Write-Host 'Log of this run: " + Lit(log) + "' -ForegroundColor DarkGray");

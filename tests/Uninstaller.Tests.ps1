@@ -166,6 +166,7 @@ Test 'an unknown product is refused, and a missing PowerShell is reported with e
     param($a)
     $r = Invoke-App @('-Yes', '-Product', 'Drive,Everything', '-SearchPath', $a.Search)
     Assert-Output $r "Cannot validate argument on parameter 'Product'"
+    Assert ($r.Code -eq 1) "exit code $($r.Code)"
     Assert ($r.Out -notmatch 'Removed') "nothing should be removed:`n$($r.Out)"
     Assert-Exists $a $Everything
 
